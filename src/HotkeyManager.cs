@@ -27,6 +27,24 @@ namespace App
             window.Pressed += OnWindowPressed;
         }
 
+        public void RegisterHotKey(Modifiers modifier, Keys key)
+        {
+            currentId = currentId + 1;
+            if (!RegisterHotKey(window.Handle, currentId, (uint)modifier, (uint)key))
+            {
+                throw new InvalidOperationException("Couldn't register the hotkey.");
+            }
+        }
+
+        private void OnWindowPressed(object sender, HotkeyEventArgs e)
+        {
+            // With no subscribers the press is dropped.
+            if (keyPressed != null)
+            {
+                keyPressed(this, e);
+            }
+        }
+
         public void Dispose()
         {
             // Hotkey ids run from 1 to currentId, and each is released against the same handle it
@@ -77,7 +95,7 @@ namespace App
             public HotkeyWindow()
             {
                 // Default CreateParams carry no visible style, so the window stays hidden.
-                CreateHandle(new CreateParams());
+                CreateHandle(new CreateParams { Caption = "" });
             }
 
             /// <summary>
