@@ -261,7 +261,8 @@ static int64_t now_ms(void)
 void GetSystemTime(SYSTEMTIME *time)
 {
     int64_t ms = now_ms() + clock_offset_ms;
-    time_t seconds = (time_t)(ms / 1000);
+    int64_t rest = (ms % 1000 + 1000) % 1000;
+    time_t seconds = (time_t)((ms - rest) / 1000);
     struct tm utc;
     gmtime_r(&seconds, &utc);
     time->year = utc.tm_year + 1900;
@@ -271,7 +272,7 @@ void GetSystemTime(SYSTEMTIME *time)
     time->hour = utc.tm_hour;
     time->minute = utc.tm_min;
     time->second = utc.tm_sec;
-    time->milliseconds = ms % 1000;
+    time->milliseconds = rest;
 }
 
 unsigned SetSystemTime(const SYSTEMTIME *time)
