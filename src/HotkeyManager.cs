@@ -29,7 +29,7 @@ namespace App
 
         public void RegisterHotKey(Modifiers modifier, Keys key)
         {
-            currentId = currentId + 1;
+            currentId++;
             if (!RegisterHotKey(window.Handle, currentId, (uint)modifier, (uint)key))
             {
                 throw new InvalidOperationException("Couldn't register the hotkey.");
@@ -117,11 +117,11 @@ namespace App
                     // The high word of LParam is the virtual key and the low word the modifiers,
                     // so 0x00700002 gives key 0x70 (F1) with Control.
                     Keys keys = (Keys)(((int)m.LParam & 0xFFFF0000) >> 16);
-                    HotkeyManager.Modifiers modifier = (HotkeyManager.Modifiers)((int)m.LParam & 0x0000FFFF);
+                    Modifiers modifier = (Modifiers)((int)m.LParam & 0x0000FFFF);
                     // With no subscribers the message is dropped.
                     if (pressed != null)
                     {
-                        pressed(this, new HotkeyManager.HotkeyEventArgs(modifier, keys));
+                        pressed(this, new HotkeyEventArgs(modifier, keys));
                     }
                 }
             }
