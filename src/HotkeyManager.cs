@@ -99,9 +99,9 @@ namespace App
             }
 
             /// <summary>
-            /// 786 is 0x0312, the Win32 hotkey message.
+            /// 0x0312 is the Win32 hotkey message.
             /// </summary>
-            private static int WmHotkey = 786;
+            private const int WmHotkey = 0x0312;
 
             public void Dispose()
             {
